@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System;
 using System.Globalization;
 using System.Linq;
-using acad_bimtools.Common.Structures;
 using Color = ZwSoft.ZwCAD.Colors.Color;
 using Circle = ZwSoft.ZwCAD.DatabaseServices.Circle;
 using Line = ZwSoft.ZwCAD.DatabaseServices.Line;
@@ -118,7 +117,10 @@ namespace acad_bimtools.Cadastre
       Svg svg = XmlParser.DeserializeElement<Svg>(fileArgs.DownloadFile);
 
       if (svg == null)
+      {
         isGenerated = false;
+        return;
+      }
 
       if (targetDoc != null)
       {

@@ -49,7 +49,7 @@ namespace acad_bimtools.Room
         #region Room tag
         public void InsertNewRoomTag(Document doc, ObjectId curveId, string blockName)
         {
-
+            InsertRoomTag(doc, curveId, blockName);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace acad_bimtools.Room
                     using (BlockTable blockTable = tx.GetObject(doc.Database.BlockTableId, OpenMode.ForRead) as BlockTable)
                     using (BlockTableRecord blockTableRecord = blockTable[BlockTableRecord.ModelSpace].GetObject(OpenMode.ForWrite) as BlockTableRecord)
                     {
-                        if (blockTableRecord.ExtensionDictionary != ObjectId.Null)
+                        if (blockTableRecord.ExtensionDictionary == ObjectId.Null)
                         {
                             try
                             {
@@ -879,8 +879,6 @@ namespace acad_bimtools.Room
 
                     var c = 0;
 
-
-                    tb.InsertColumns(0, settings.Scale * 10, columns.Count + 3);
 
                     // Setup table column width
                     tb.Columns[0].Width = settings.Scale * 11;

@@ -1,0 +1,11 @@
+namespace acad_bimtools.Utils
+{
+    public class TableColumn
+    {
+        public int Index { get; set; }
+
+        public string Header { get; set; }
+
+        public string AttrName { get; set; }
+    }
+}
