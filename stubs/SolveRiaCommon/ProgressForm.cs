@@ -19,10 +19,17 @@ namespace SolveriaTools.Common
             value = 0;
         }
 
+        /// <summary>
+        /// Writes a line each time another tenth of the maximum is reached.
+        /// </summary>
         public void Increment(int step)
         {
+            var tenth = Math.Max(maximum, 1) / 10.0;
             value += step;
-            Console.Write("\r" + string.Format(Format, value, maximum));
+            if (Math.Floor(value / tenth) != Math.Floor((value - step) / tenth))
+            {
+                Console.Write("\n" + string.Format(Format, value, maximum));
+            }
         }
     }
 }

@@ -70,15 +70,24 @@ namespace acad_bimtools.Tests
         }
 
         [Fact]
-        public void RoomNumbersCountPerLevel()
+        public void RoomNumbersTakeTheFirstFreeNumberOfTheLevel()
         {
-            var output = HostSession.Start(Rectangle.Concat(Square).Concat(Rectangle).Concat(new[]
+            var output = HostSession.Start(Rectangle.Concat(Square).Concat(Rectangle).Concat(Rectangle).Concat(new[]
             {
                 "BT_ROOMTAG", "19", "", "2", "0,0", "BT_ROOMTAG", "1A", "", "", "0,0", "BT_ROOMTAG", "1B", "", "3", "0,0",
             }).ToArray());
+            var tags = HostSession.ModelSpace<BlockReference>();
+            using (var tx = HostSession.Document.Database.TransactionManager.StartTransaction())
+            {
+                ((AttributeReference)tx.GetObject(AttributeOf(tags[0], "CISLO_MISTNOSTI").Id, OpenMode.ForWrite)).TextString = "2.05";
+                tx.Commit();
+            }
+
+            HostSession.Type("1C", "", "2", "0,0");
+            new App().InsertRoomTag();
 
             Assert.Contains(LocalizationManager.GetString("PromptLevelNumber") + " <2>", output);
-            Assert.Equal(new[] { "2.01", "2.02", "3.01" }, HostSession.ModelSpace<BlockReference>().Select(r => AttributeOf(r, "CISLO_MISTNOSTI").TextString));
+            Assert.Equal(new[] { "2.05", "2.02", "3.01", "2.01" }, HostSession.ModelSpace<BlockReference>().Select(r => AttributeOf(r, "CISLO_MISTNOSTI").TextString));
         }
 
         [Fact]

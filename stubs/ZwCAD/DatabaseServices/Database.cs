@@ -140,7 +140,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
     {
         private readonly TransactionManager manager;
         private readonly List<Action> undo = new List<Action>();
-        private readonly List<DBObject> written = new List<DBObject>();
+        private readonly HashSet<DBObject> written = new HashSet<DBObject>();
         private readonly HashSet<DBObject> added = new HashSet<DBObject>();
         private bool ended;
 
@@ -179,7 +179,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             {
                 outer.undo.AddRange(undo);
                 outer.added.UnionWith(added);
-                written.ForEach(outer.MarkWritten);
+                outer.written.UnionWith(written);
                 return;
             }
             foreach (var obj in written.Where(o => !added.Contains(o) && DBObject.Find(o.Id) != null))
@@ -204,13 +204,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         internal void Record(Action action) => undo.Add(action);
 
-        internal void MarkWritten(DBObject obj)
-        {
-            if (!written.Contains(obj))
-            {
-                written.Add(obj);
-            }
-        }
+        internal void MarkWritten(DBObject obj) => written.Add(obj);
 
         private void End()
         {
