@@ -33,7 +33,7 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public bool Visible { get; set; } = true;
 
-        public IEnumerable<string> Contexts => contexts.Select(c => c.Name);
+        internal IEnumerable<string> Contexts => contexts.Select(c => c.Name);
 
         public void SetDatabaseDefaults(Database db) => LayerId = db.Clayer;
 

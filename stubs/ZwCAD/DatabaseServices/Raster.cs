@@ -11,9 +11,9 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public string SourceFileName { get; set; }
 
-        public int Width { get; private set; }
+        internal int Width { get; private set; }
 
-        public int Height { get; private set; }
+        internal int Height { get; private set; }
 
         public static ObjectId GetImageDictionary(Database db)
         {
