@@ -119,8 +119,8 @@ namespace ZwSoft.ZwCAD.Geometry
 
         public static Matrix3d Scaling(double factor, Point3d center)
         {
-            var c = new[] { center.X, center.Y, center.Z };
-            return new Matrix3d(new double[] { factor, 0, 0, c[0] * (1 - factor), 0, factor, 0, c[1] * (1 - factor), 0, 0, factor, c[2] * (1 - factor) });
+            var shift = 1 - factor;
+            return new Matrix3d(new double[] { factor, 0, 0, center.X * shift, 0, factor, 0, center.Y * shift, 0, 0, factor, center.Z * shift });
         }
 
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)

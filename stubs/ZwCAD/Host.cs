@@ -80,10 +80,14 @@ namespace ZwSoft.ZwCAD
         private static void Pline(Document doc)
         {
             var polyline = new Polyline();
-            var next = doc.Editor.GetPoint("\nSpecify start point");
-            while (next.Status == PromptStatus.OK)
+            var start = doc.Editor.GetPoint("\nSpecify start point");
+            if (start.Status != PromptStatus.OK)
             {
-                polyline.AddVertexAt(polyline.NumberOfVertices, new Point2d(next.Value.X, next.Value.Y), 0, 0, 0);
+                return;
+            }
+            polyline.AddVertexAt(0, new Point2d(start.Value.X, start.Value.Y), 0, 0, 0);
+            while (true)
+            {
                 var answer = doc.Editor.GetString(new PromptStringOptions("\nSpecify next point or [Close]"));
                 if (answer.Status != PromptStatus.OK || answer.StringResult.Length == 0)
                 {
@@ -94,7 +98,14 @@ namespace ZwSoft.ZwCAD
                     polyline.Closed = true;
                     break;
                 }
-                next = Editor.TryParsePoint(answer.StringResult, out var point) ? new PromptPointResult(PromptStatus.OK, point) : next;
+                if (Editor.TryParsePoint(answer.StringResult, out var point))
+                {
+                    polyline.AddVertexAt(polyline.NumberOfVertices, new Point2d(point.X, point.Y), 0, 0, 0);
+                }
+                else
+                {
+                    doc.Editor.WriteMessage("\nPoint or option keyword required.");
+                }
             }
             if (polyline.NumberOfVertices < 2)
             {

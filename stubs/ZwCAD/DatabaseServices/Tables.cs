@@ -232,15 +232,14 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
     public class ObjectContextManager
     {
-        private readonly Dictionary<string, ObjectContextCollection> collections = new Dictionary<string, ObjectContextCollection>();
+        private readonly ObjectContextCollection annotationScales = new ObjectContextCollection();
 
+        /// <summary>
+        /// The drawing has one context collection, its annotation scales.
+        /// </summary>
         public ObjectContextCollection GetContextCollection(string name)
         {
-            if (!collections.TryGetValue(name, out var collection))
-            {
-                collections[name] = collection = new ObjectContextCollection();
-            }
-            return collection;
+            return annotationScales;
         }
     }
 }
