@@ -146,8 +146,7 @@ namespace acad_bimtools.Cadastre
           PreprocessGroup(group, svgOrigin, multiply, targetDoc, ref elementCount, layerDefinitions, textStyleDefinitions, settings);
         }
 
-        // The progress maximum counts paths, labels, symbols, uses and lines. Lines are counted
-        // here but are not incremented in ProcessGroup, so the bar may stop short of full.
+        // The progress maximum counts paths, labels, symbols, uses and lines.
         pf.SetMaximum(elementCount);
         pf.Format = LocalizationManager.GetString("GenProgress");
 
@@ -243,6 +242,7 @@ namespace acad_bimtools.Cadastre
           modelSpace.AppendEntity(dbLine);
           tx.AddNewlyCreatedDBObject(dbLine, true);
         }
+        pf.Increment(1);
       }
 
       try
@@ -554,10 +554,9 @@ namespace acad_bimtools.Cadastre
         var splitted = style.Split(';');
         foreach (string item in splitted)
         {
-          // The first style item that contains "stroke" anywhere is taken, so "stroke-width"
-          // placed before "stroke" would be read instead. Then the six hex digits after '#' are
+          // The item whose property is "stroke" gives the color: the six hex digits after '#' are
           // split into red, green and blue, for example "stroke:#ff8000" gives 255, 128, 0.
-          if (item.IndexOf("stroke", StringComparison.OrdinalIgnoreCase) > -1)
+          if (item.Split(':')[0].Trim().Equals("stroke", StringComparison.OrdinalIgnoreCase))
           {
             var s = item.Split('#');
             int.TryParse(s[1].Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int r);
@@ -663,9 +662,9 @@ namespace acad_bimtools.Cadastre
       // Zpracovani scale
       double rotation = group.GetRotation();
 
-      // With no scale on the group, the factor stays 0, which collapses the image to a point.
-      double scaleX = 0;
-      double scaleY = 0;
+      // With no scale on the group, the factor is 1.
+      double scaleX = 1;
+      double scaleY = 1;
       Objects.Point scale = group.GetScale();
       if (scale != null)
       {

@@ -63,13 +63,17 @@ namespace acad_bimtools.Tests
             return HostSession.Start("BT_CADASTRE", HostSession.TempFile(Guid.NewGuid() + ".svg", svg), "LIST");
         }
 
-        [Fact]
-        public void SvgMapIsDrawnThroughCommand()
+        private static string WritePng()
         {
             var png = HostSession.TempFile("ortho.png", "");
             File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 40, 0, 0, 0, 20 });
+            return png;
+        }
 
-            var output = DrawSvg(Map.Replace("{0}", png));
+        [Fact]
+        public void SvgMapIsDrawnThroughCommand()
+        {
+            var output = DrawSvg(Map.Replace("{0}", WritePng()));
 
             Assert.Contains("Layer \"BT_hranice_parcel\" color 255,0,0 lineweight 25", output);
             Assert.Contains("Layer \"BT_text_parcel\" color 0,0,255", output);
@@ -118,11 +122,12 @@ namespace acad_bimtools.Tests
         {
             var output = DrawSvg(@"<svg xmlns=""http://www.w3.org/2000/svg"" units=""1"">
   <g layer=""A"" color=""1,2,3"" textstyle=""S"" font-size=""2"">
-    <path style=""fill:none;stroke:#ff8000"" d=""M 0 0 L 1 0""/>
+    <path style=""stroke:#ff8000;stroke-width:1"" d=""M 0 0 L 1 0""/>
     <text x=""0"" y=""0"" text-anchor=""end"" dominant-baseline=""auto"">base left</text>
   </g>
   <g layer=""A"" color=""9,9,9"" textstyle=""S"" font-size=""5"">
-    <path style=""stroke-width:1;stroke:#ff8000"" d=""M 0 0 L 2 0""/>
+    <path style=""stroke-width:1;stroke:#00ff00"" d=""M 0 0 L 2 0""/>
+    <path style=""fill:none"" d=""M 0 0 L 3 0""/>
   </g>
   <g layer=""Outer"" color=""4,4,4""><g><line x1=""0"" y1=""0"" x2=""1"" y2=""1""/></g></g>
 </svg>");
@@ -131,9 +136,17 @@ namespace acad_bimtools.Tests
             Assert.DoesNotContain("9,9,9", output);
             Assert.Contains("Text style \"S_m\" height 2 ", output);
             Assert.Contains("open, color 255,128,0, area 0, vertices (0,0) (1,0)", output);
-            Assert.Contains("open, color ByLayer, area 0, vertices (0,0) (2,0)", output);
+            Assert.Contains("open, color 0,255,0, area 0, vertices (0,0) (2,0)", output);
+            Assert.Contains("open, color ByLayer, area 0, vertices (0,0) (3,0)", output);
             Assert.Contains("\"base left\" at (0,0,0), height 0, justify BaseLeft", output);
             Assert.Contains("Line layer \"Outer\"", output);
+            var unscaled = DrawSvg(@"<svg xmlns=""http://www.w3.org/2000/svg"" units=""1"" origin=""0 0"">
+  <g layer=""Ortho"" color=""255,255,255"" transform=""translate(100 200)"">
+    <image href=""" + WritePng() + @""" x=""0"" y=""0""/><line x1=""0"" y1=""0"" x2=""1"" y2=""0""/><line x1=""0"" y1=""0"" x2=""0"" y2=""1""/>
+  </g>
+</svg>");
+            Assert.Contains("ortho.png\" 40 x 20 px, origin (100,200,0), u (40,0,0), v (0,20,0)", unscaled);
+            Assert.Contains(string.Format(LocalizationManager.GetString("GenProgress"), 2, 2), unscaled);
             Assert.Contains("Text style \"S\" height 1000 ", DrawSvg(@"<svg xmlns=""http://www.w3.org/2000/svg"" units=""500""><g textstyle=""S"" font-size=""2""/></svg>"));
         }
 

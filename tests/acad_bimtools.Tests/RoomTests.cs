@@ -91,6 +91,19 @@ namespace acad_bimtools.Tests
         }
 
         [Fact]
+        public void LevelTakesOnlyRoomsNumberedWithItAndADot()
+        {
+            var output = HostSession.Start(Rectangle.Concat(Square).Concat(new[]
+            {
+                "BT_ROOMTAG", "19", "Upper", "12", "1000,1000", "BT_ROOMTAG", "1A", "Ground", "1", "6000,1000", "BT_ROOMTABLE", "1", "10000,0", "LIST",
+            }).ToArray());
+
+            Assert.Equal(new[] { "12.01", "1.01" }, HostSession.ModelSpace<BlockReference>().Select(r => AttributeOf(r, "CISLO_MISTNOSTI").TextString));
+            Assert.Contains("3 rows x 3 columns", output);
+            Assert.Contains("cell [2,2] \"4.00\"", output);
+        }
+
+        [Fact]
         public void OpenPolylineAndCancelledPlacementAddNoTag()
         {
             var output = HostSession.Start("PLINE", "0,0", "100,0", "", "BT_ROOMTAG", "19");

@@ -708,7 +708,7 @@ namespace acad_bimtools.Room
                         {
                             if (string.Equals(refObj.Tag, "CISLO_MISTNOSTI"))
                             {
-                                if (refObj.TextString.StartsWith(level))
+                                if (refObj.TextString.StartsWith(level + "."))
                                 {
                                     var suffix = Regex.Replace(refObj.TextString, "^" + level + @"\.", string.Empty);
                                     // Only the last two digits count, so "1.07" yields 7; labels
@@ -736,7 +736,7 @@ namespace acad_bimtools.Room
         }
 
         /// <summary>
-        /// Asks for a level, collects tag references whose number starts with it, sorts them and
+        /// Asks for a level, collects tag references whose number starts with it and a dot, sorts them and
         /// lets the user place a schedule table.
         /// </summary>
         public void CreateRoomTable(string roomBlockName)
@@ -789,7 +789,7 @@ namespace acad_bimtools.Room
                                 {
                                     using (AttributeReference refObj = tx.GetObject(attrLabelId, OpenMode.ForRead) as AttributeReference)
                                     {
-                                        if (string.Equals(refObj.Tag, "CISLO_MISTNOSTI") && refObj.TextString.StartsWith(level))
+                                        if (string.Equals(refObj.Tag, "CISLO_MISTNOSTI") && refObj.TextString.StartsWith(level + "."))
                                         {
                                             unsortedFilteredRefs.Add(id, refObj.TextString);
                                             break;
