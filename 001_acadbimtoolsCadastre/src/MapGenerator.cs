@@ -147,8 +147,9 @@ namespace acad_bimtools.Cadastre
         }
 
         // The progress maximum counts paths, labels, symbols, uses and lines.
-        pf.SetMaximum(elementCount);
-        pf.Format = LocalizationManager.GetString("GenProgress");
+        pf?.SetMaximum(elementCount);
+        if (pf != null)
+          pf.Format = LocalizationManager.GetString("GenProgress");
 
         using (Transaction tx = targetDoc.Database.TransactionManager.StartTransaction())
         {
@@ -231,7 +232,7 @@ namespace acad_bimtools.Cadastre
 
           }
         }
-        pf.Increment(1);
+        pf?.Increment(1);
       }
 
       // Lines
@@ -242,12 +243,12 @@ namespace acad_bimtools.Cadastre
           modelSpace.AppendEntity(dbLine);
           tx.AddNewlyCreatedDBObject(dbLine, true);
         }
-        pf.Increment(1);
+        pf?.Increment(1);
       }
 
-      try
+      foreach (Objects.Label svgLabel in group.Labels)
       {
-        foreach (Objects.Label svgLabel in group.Labels)
+        try
         {
           if (!String.IsNullOrEmpty(svgLabel.Text))
           {
@@ -284,15 +285,15 @@ namespace acad_bimtools.Cadastre
               if (hasParcelId && svgLabel.Id != null)
                 AddExtensionDict(tx, "parcel", labelId, svgLabel.Id.ToString());
 
-              pf.Increment(1);
+              pf?.Increment(1);
             }
           }
 
         }
-      }
-      catch (Exception e)
-      {
-        Console.WriteLine(e.StackTrace);
+        catch (Exception e)
+        {
+          Console.WriteLine(e.StackTrace);
+        }
       }
 
       // Symbols
@@ -356,7 +357,7 @@ namespace acad_bimtools.Cadastre
             }
           }
         }
-        pf.Increment(1);
+        pf?.Increment(1);
       }
 
       // Uses
@@ -383,7 +384,7 @@ namespace acad_bimtools.Cadastre
         {
           targetDoc.Editor.WriteMessage("\nMissingSymbol:" + svgSymbol.GetSymbolId());
         }
-        pf.Increment(1);
+        pf?.Increment(1);
       }
     }
 
@@ -468,6 +469,9 @@ namespace acad_bimtools.Cadastre
       {
         textStyleDefinitions.Add(group.TextStyle, textStyleId);
       }
+
+      foreach (Group gr in group.Groups)
+        PreprocessGroup(gr, svgOrigin, multiply, targetDoc, ref elementCount, layerDefinitions, textStyleDefinitions, settings);
     }
 
     private bool AreSame(IEnumerable<Objects.Point> pointsSubpath, IEnumerable<Objects.Point> points)
@@ -673,7 +677,7 @@ namespace acad_bimtools.Cadastre
       }
 
       //  Obtaining a Handle on the Raster Image Dictionary Object
-      using (Database db = Application.DocumentManager.MdiActiveDocument.Database)
+      Database db = targetDoc.Database;
       {
         using (Transaction tx = db.TransactionManager.StartTransaction())
         {
@@ -709,6 +713,7 @@ namespace acad_bimtools.Cadastre
               {
                 // Returning here leaves the transaction uncommitted, so nothing from this image is
                 // added to the drawing.
+                imgDef.Dispose();
                 return false;
               }
               rasterDict.UpgradeOpen();
@@ -727,16 +732,16 @@ namespace acad_bimtools.Cadastre
                   img.ImageTransparency = true;
                   img.ImageDefId = rasterId;
 
-                  // The image width and height in pixels make one pixel equal one drawing unit
-                  // before the transforms below.
+                  // The image width and height in pixels, times the group's X and Y scale, make one
+                  // pixel equal one drawing unit before the transforms below.
                   double pxSizeX = img.ImageWidth;
                   double pxSizeY = img.ImageHeight;
 
 
-                  var xVector = new Vector3d(pxSizeX, 0, 0);//Вектор от левого-нижнего угла картинки до точки, указанной в качестве начала вставки картинки. Всегда перпендикулярен yVector.
-                  var yVector = new Vector3d(0, pxSizeY, 0);//Вектор от левого-нижнего угла картинки до точки, указанной в качестве начала вставки картинки. Всегда перпендикулярен xVector.
+                  var xVector = new Vector3d(pxSizeX * scaleX, 0, 0);//Вектор от левого-нижнего угла картинки до точки, указанной в качестве начала вставки картинки. Всегда перпендикулярен yVector.
+                  var yVector = new Vector3d(0, pxSizeY * scaleY, 0);//Вектор от левого-нижнего угла картинки до точки, указанной в качестве начала вставки картинки. Всегда перпендикулярен xVector.
 
-                  Point3d imageLeftDownPosition = new Point3d(image.X, image.Y, 0);//положение левого нижнего угла картинки. Либо в абсолютных координатах чертежа, либо относительно блока (если вставляешь референс в блок)
+                  Point3d imageLeftDownPosition = new Point3d(image.X * scaleX, image.Y * scaleY, 0);//положение левого нижнего угла картинки. Либо в абсолютных координатах чертежа, либо относительно блока (если вставляешь референс в блок)
 
                   CoordinateSystem3d imageCoordinateSystem = new CoordinateSystem3d(imageLeftDownPosition, xVector, yVector);
 
@@ -745,7 +750,7 @@ namespace acad_bimtools.Cadastre
                   //Повернуть
                   img.TransformBy(Matrix3d.Rotation(-rotation, Vector3d.ZAxis, new Point3d()));
                   //Масштабировать
-                  img.TransformBy(Matrix3d.Scaling(scaleX * multiply, new Point3d()));
+                  img.TransformBy(Matrix3d.Scaling(multiply, new Point3d()));
                   //Переместить
                   img.TransformBy(Matrix3d.Displacement(new Vector3d(tr.X * multiply, tr.Y * multiply, 0)));
                   //Переместить

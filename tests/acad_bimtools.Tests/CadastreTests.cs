@@ -4,6 +4,7 @@ using System.Linq;
 using acad_bimtools.Cadastre;
 using acad_bimtools.Common;
 using Xunit;
+using ZwSoft.ZwCAD.ApplicationServices;
 using ZwSoft.ZwCAD.DatabaseServices;
 
 namespace acad_bimtools.Tests
@@ -95,6 +96,20 @@ namespace acad_bimtools.Tests
         }
 
         [Fact]
+        public void GenerateDrawsIntoItsTargetWithoutAProgressForm()
+        {
+            HostSession.Start();
+            var target = HostSession.Document;
+            Application.DocumentManager.Add("Drawing2.dwg");
+
+            new MapGenerator(new ExtractedFileArg { DownloadFile = HostSession.TempFile("target.svg", Map.Replace("{0}", WritePng())) }).Generate(target);
+
+            Assert.Empty(HostSession.ModelSpace<Entity>());
+            Assert.Single(HostSession.ModelSpace<RasterImage>(target));
+            Assert.Equal(2, HostSession.ModelSpace<Polyline>(target).Length);
+        }
+
+        [Fact]
         public void UnreadableFileDrawsNothing()
         {
             var notSvg = HostSession.TempFile("plain.xml", "<map><g/></map>");
@@ -129,7 +144,7 @@ namespace acad_bimtools.Tests
     <path style=""stroke-width:1;stroke:#00ff00"" d=""M 0 0 L 2 0""/>
     <path style=""fill:none"" d=""M 0 0 L 3 0""/>
   </g>
-  <g layer=""Outer"" color=""4,4,4""><g><line x1=""0"" y1=""0"" x2=""1"" y2=""1""/></g></g>
+  <g layer=""Outer"" color=""4,4,4""><g><line x1=""0"" y1=""0"" x2=""1"" y2=""1""/></g><g layer=""Inner"" color=""5,5,5"" textstyle=""T"" font-size=""1""><text x=""0"" y=""0"">inner</text></g></g>
 </svg>");
 
             Assert.Contains("Layer \"A\" color 1,2,3", output);
@@ -140,12 +155,15 @@ namespace acad_bimtools.Tests
             Assert.Contains("open, color ByLayer, area 0, vertices (0,0) (3,0)", output);
             Assert.Contains("\"base left\" at (0,0,0), height 0, justify BaseLeft", output);
             Assert.Contains("Line layer \"Outer\"", output);
+            Assert.Contains("DBText layer \"Inner\" \"inner\" at (0,0,0), height 0, justify BaseLeft, rotation 0, style \"T_m\"", output);
             var unscaled = DrawSvg(@"<svg xmlns=""http://www.w3.org/2000/svg"" units=""1"" origin=""0 0"">
   <g layer=""Ortho"" color=""255,255,255"" transform=""translate(100 200)"">
     <image href=""" + WritePng() + @""" x=""0"" y=""0""/><line x1=""0"" y1=""0"" x2=""1"" y2=""0""/><line x1=""0"" y1=""0"" x2=""0"" y2=""1""/>
   </g>
+  <g transform=""scale(1 0.5)""><image href=""" + WritePng() + @""" x=""10"" y=""10""/></g>
 </svg>");
             Assert.Contains("ortho.png\" 40 x 20 px, origin (100,200,0), u (40,0,0), v (0,20,0)", unscaled);
+            Assert.Contains("ortho.png\" 40 x 20 px, origin (10,5,0), u (40,0,0), v (0,10,0)", unscaled);
             Assert.Contains(string.Format(LocalizationManager.GetString("GenProgress"), 2, 2), unscaled);
             Assert.Contains("Text style \"S\" height 1000 ", DrawSvg(@"<svg xmlns=""http://www.w3.org/2000/svg"" units=""500""><g textstyle=""S"" font-size=""2""/></svg>"));
         }

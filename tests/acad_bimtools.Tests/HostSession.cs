@@ -51,11 +51,12 @@ namespace acad_bimtools.Tests
             }
         }
 
-        public static T[] ModelSpace<T>() where T : Entity
+        public static T[] ModelSpace<T>(Document document = null) where T : Entity
         {
-            using (var tx = Document.Database.TransactionManager.StartTransaction())
+            var db = (document ?? Document).Database;
+            using (var tx = db.TransactionManager.StartTransaction())
             {
-                var modelSpace = (BlockTableRecord)tx.GetObject(Document.Database.CurrentSpaceId, OpenMode.ForRead);
+                var modelSpace = (BlockTableRecord)tx.GetObject(db.CurrentSpaceId, OpenMode.ForRead);
                 return modelSpace.Select(id => tx.GetObject(id, OpenMode.ForRead)).OfType<T>().ToArray();
             }
         }

@@ -159,6 +159,16 @@ namespace acad_bimtools.Tests
             Assert.Contains("attribute PLOCHA_MISTNOSTI = \"15.00 m²\"", output);
             Assert.Contains("\">%\" = 15.00", output);
             Assert.Contains("cell [3,2] \"19.00\"", output);
+
+            using (var tx = HostSession.Document.Database.TransactionManager.StartTransaction())
+            {
+                ((AttributeReference)tx.GetObject(AttributeOf(HostSession.ModelSpace<BlockReference>()[1], "ID_KRIVKY").Id, OpenMode.ForWrite)).TextString = "999";
+                tx.Commit();
+            }
+            MoveVertex(HostSession.ModelSpace<Polyline>()[0], 1, 4000, 0);
+            var table = HostSession.ModelSpace<Table>()[0];
+            Assert.Equal(3, table.Rows.Count);
+            Assert.Equal(new[] { "", "Total", "13.50" }, Enumerable.Range(0, 3).Select(c => table.Cells[2, c].TextString));
         }
 
         [Fact]

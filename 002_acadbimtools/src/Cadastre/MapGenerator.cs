@@ -136,9 +136,12 @@ namespace acad_bimtools.Cadastre
                     PreprocessGroup(group, svgOrigin, multiply, targetDoc, ref elementCount, layerDefinitions, textStyleDefinitions, settings);
                 }
 
-                pf.SetMaximum(elementCount);
+                pf?.SetMaximum(elementCount);
 
-                pf.Format = LocalizationManager.GetString("GenProgress");
+                if (pf != null)
+                {
+                    pf.Format = LocalizationManager.GetString("GenProgress");
+                }
 
                 using (var tx = targetDoc.Database.TransactionManager.StartTransaction())
                 {
@@ -212,7 +215,7 @@ namespace acad_bimtools.Cadastre
                     }
                 }
 
-                pf.Increment(1);
+                pf?.Increment(1);
             }
 
             foreach (var line in group.Lines)
@@ -224,9 +227,9 @@ namespace acad_bimtools.Cadastre
                 }
             }
 
-            try
+            foreach (var svgLabel in group.Labels)
             {
-                foreach (var svgLabel in group.Labels)
+                try
                 {
                     if (!string.IsNullOrEmpty(svgLabel.Text))
                     {
@@ -261,14 +264,14 @@ namespace acad_bimtools.Cadastre
                                 AddExtensionDict(tx, "parcel", id, svgLabel.Id.ToString());
                             }
 
-                            pf.Increment(1);
+                            pf?.Increment(1);
                         }
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine(e.StackTrace);
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.StackTrace);
+                }
             }
 
             //draw symbols
@@ -334,7 +337,7 @@ namespace acad_bimtools.Cadastre
                     }
                 }
 
-                pf.Increment(1);
+                pf?.Increment(1);
             }
 
             foreach (var use in group.Uses)
@@ -351,7 +354,7 @@ namespace acad_bimtools.Cadastre
                         tx.AddNewlyCreatedDBObject(br, true);
                     }
                 }
-                pf.Increment(1);
+                pf?.Increment(1);
             }
         }
 
@@ -420,6 +423,11 @@ namespace acad_bimtools.Cadastre
             if (!string.IsNullOrEmpty(group.TextStyle) && !textStyleDefinitions.ContainsKey(@group.TextStyle))
             {
                 textStyleDefinitions.Add(group.TextStyle, textStyleId);
+            }
+
+            foreach (var innerGroup in group.Groups)
+            {
+                PreprocessGroup(innerGroup, svgOrigin, multiply, targetDoc, ref elementCount, layerDefinitions, textStyleDefinitions, settings);
             }
         }
 
@@ -512,7 +520,7 @@ namespace acad_bimtools.Cadastre
 
                 foreach (var styleString in styles)
                 {
-                    if (styleString.IndexOf("stroke", System.StringComparison.OrdinalIgnoreCase) > -1)
+                    if (styleString.Split(':')[0].Trim().Equals("stroke", System.StringComparison.OrdinalIgnoreCase))
                     {
                         var colors = styleString.Split('#');
 
@@ -611,15 +619,17 @@ namespace acad_bimtools.Cadastre
             }
 
             var rotation = group.GetRotation();
-            double scaleX = 0;
+            double scaleX = 1;
+            double scaleY = 1;
             var scale = group.GetScale();
 
             if (scale != null)
             {
                 scaleX = scale.X;
+                scaleY = scale.Y;
             }
 
-            using (var db = Application.DocumentManager.MdiActiveDocument.Database)
+            var db = targetDoc.Database;
 
             using (var tran = db.TransactionManager.StartTransaction())
 
@@ -664,6 +674,7 @@ namespace acad_bimtools.Cadastre
                         }
                         catch
                         {
+                            imgDef.Dispose();
                             return false;
                         }
 
@@ -694,17 +705,17 @@ namespace acad_bimtools.Cadastre
 
                                 var height = imgDefReal.ImageHeight;
 
-                                var uVec = new Vector3d(width, 0, 0);
-                                var vVec = new Vector3d(0, height, 0);
+                                var uVec = new Vector3d(width * scaleX, 0, 0);
+                                var vVec = new Vector3d(0, height * scaleY, 0);
 
-                                var point = new Point3d(image.X, image.Y, 0);
+                                var point = new Point3d(image.X * scaleX, image.Y * scaleY, 0);
 
                                 var cs3d = new CoordinateSystem3d(point, uVec, vVec);
 
                                 imgDefReal.Orientation = cs3d;
                                 // Add the raster image to the current space
                                 imgDefReal.TransformBy(Matrix3d.Rotation(-rotation, Vector3d.ZAxis, new Point3d()));
-                                imgDefReal.TransformBy(Matrix3d.Scaling(scaleX * multiply, new Point3d()));
+                                imgDefReal.TransformBy(Matrix3d.Scaling(multiply, new Point3d()));
                                 imgDefReal.TransformBy(Matrix3d.Displacement(new Vector3d(translation.X * multiply, translation.Y * multiply, 0)));
                                 imgDefReal.TransformBy(Matrix3d.Displacement(new Vector3d(-origin.X * multiply, -origin.Y * multiply, 0)));
                                 btr.AppendEntity(imgDefReal);

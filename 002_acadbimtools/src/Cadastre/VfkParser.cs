@@ -16,7 +16,10 @@ namespace acad_bimtools.Cadastre
             bool originAtCentre = false;
             if (vfkFile.Parameters != null)
             {
-                int.TryParse(vfkFile.Parameters["units"], out units);
+                if (!int.TryParse(vfkFile.Parameters["units"], out units))
+                {
+                    units = 1;
+                }
                 // Only the exact string "1" puts the origin at the centre; any other value,
                 // including "true", leaves it off.
                 originAtCentre = vfkFile.Parameters["origin"] == "1";

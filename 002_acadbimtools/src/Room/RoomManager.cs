@@ -121,6 +121,7 @@ namespace acad_bimtools.Room
 
                     // Add event
 
+                    doc.Database.ObjectModified -= ObjectModified;
                     doc.Database.ObjectModified += ObjectModified;
 
                     BlockReference blockRef = new BlockReference(new Point3d(), roomTagBlock.ObjectId);
@@ -199,7 +200,7 @@ namespace acad_bimtools.Room
                                     // The map is keyed by session object pointers, which are valid
                                     // only while the drawing is open; UpdateExtensionDictionary
                                     // stores the pair as handles so it survives saving.
-                                    mCurveIdToTextRefId.Add(closedPolyline.Id.OldIdPtr, ar.Id.OldIdPtr);
+                                    mCurveIdToTextRefId[closedPolyline.Id.OldIdPtr] = ar.Id.OldIdPtr;
                                     UpdateExtensionDictionary(doc, tx);
                                 }
 
@@ -285,6 +286,7 @@ namespace acad_bimtools.Room
         /// </summary>
         public static void ReloadExtensionDictionary(Document doc, Transaction tx)
         {
+            doc.Database.ObjectModified -= ObjectModified;
             doc.Database.ObjectModified += ObjectModified;
 
             try
@@ -1006,6 +1008,10 @@ namespace acad_bimtools.Room
             int c = 1;
             foreach (var blkRefId in sortedFilteredRefs)
             {
+                if (blkRefId.IsErased)
+                {
+                    continue;
+                }
                 BlockReference refr = tx.GetObject(blkRefId, OpenMode.ForRead) as BlockReference;
 
                 // Get all attributes
@@ -1066,6 +1072,10 @@ namespace acad_bimtools.Room
                 }
             }
 
+            if (tb.Rows.Count > c + 1)
+            {
+                tb.DeleteRows(c, tb.Rows.Count - c);
+            }
             if (tb.Rows.Count <= c)
             {
                 tb.InsertRows(c, hFontSize, 1);

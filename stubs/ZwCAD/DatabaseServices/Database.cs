@@ -37,6 +37,8 @@ namespace ZwSoft.ZwCAD.DatabaseServices
 
         public bool IsNull => OldIdPtr == IntPtr.Zero;
 
+        public bool IsErased => DBObject.Find(this) == null;
+
         public DBObject GetObject(OpenMode mode)
         {
             var found = DBObject.Find(this) ?? throw new InvalidOperationException("eWasErased");

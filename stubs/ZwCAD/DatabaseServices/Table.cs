@@ -102,6 +102,8 @@ namespace ZwSoft.ZwCAD.DatabaseServices
             }
         }
 
+        public void DeleteRows(int index, int count) => rows.RemoveRange(index, count);
+
         /// <summary>
         /// The table has no data link and nothing is rendered, so these have nothing to do.
         /// </summary>
