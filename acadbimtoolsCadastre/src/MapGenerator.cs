@@ -50,18 +50,18 @@ namespace acad_bimtools.Cadastre
         obj.DowngradeOpen();
       }
 
-      DBDictionary NOD = tx.GetObject(obj.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+      DBDictionary extensionDict = tx.GetObject(obj.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
       // An existing entry with this name is never overwritten; the first value written wins.
-      if (!NOD.Contains(name))
+      if (!extensionDict.Contains(name))
       {
         using (Xrecord rec = new Xrecord())
         {
-          NOD.UpgradeOpen();
+          extensionDict.UpgradeOpen();
           using (ResultBuffer rb = new ResultBuffer())
           {
             rb.Add(new TypedValue((int)DxfCode.Text, value));
             rec.Data = rb;
-            NOD.SetAt(name, rec);
+            extensionDict.SetAt(name, rec);
             tx.AddNewlyCreatedDBObject(rec, true);
           }
         }
@@ -265,15 +265,15 @@ namespace acad_bimtools.Cadastre
               dbLabel.WidthFactor = settings.WidthFactor;
               dbLabel.LayerId = layerId;
               // Set the position
-              dbLabel.Position = new Point3d((svgLabel.X - (svgOrigin.X)) * multiply, (svgLabel.Y - (svgOrigin.Y)) * multiply, 0);
+              dbLabel.Position = new Point3d((svgLabel.X - svgOrigin.X) * multiply, (svgLabel.Y - svgOrigin.Y) * multiply, 0);
               dbLabel.Justify = GetAttachmentPoint(svgLabel);
               // For any justification other than base-left, the text is placed by its
               // AlignmentPoint, so that point is set to the same anchor as Position.
               if (!dbLabel.IsDefaultAlignment)
               {
-                dbLabel.AlignmentPoint = new Point3d((svgLabel.X - (svgOrigin.X)) * multiply, (svgLabel.Y - (svgOrigin.Y)) * multiply, 0);
+                dbLabel.AlignmentPoint = new Point3d((svgLabel.X - svgOrigin.X) * multiply, (svgLabel.Y - svgOrigin.Y) * multiply, 0);
               }
-              dbLabel.Rotation = (svgLabel.GetRotation());
+              dbLabel.Rotation = svgLabel.GetRotation();
               // AdjustAlignment recomputes Position from the alignment point and the style; it is
               // needed after setting the text, justification and rotation.
               dbLabel.AdjustAlignment(db);
@@ -297,7 +297,7 @@ namespace acad_bimtools.Cadastre
       }
 
       // Symbols
-      Objects.Point p1 = new Objects.Point() { X = 0, Y = 0 };
+      Objects.Point symbolOrigin = new Objects.Point() { X = 0, Y = 0 };
       // Symbol geometry is built at the block origin with scale 1. Placement and scaling happen on
       // each Use reference through multiply, so block content stays in raw SVG units.
       double scale = 1;
@@ -324,7 +324,7 @@ namespace acad_bimtools.Cadastre
             {
               foreach (Path svgPath in svgSymbol.Paths)
               {
-                using (var dbPolyline = GetPolyline(svgPath, p1, scale, layerId, false))
+                using (var dbPolyline = GetPolyline(svgPath, symbolOrigin, scale, layerId, false))
                 {
                   btr.AppendEntity(dbPolyline);
                   tx.AddNewlyCreatedDBObject(dbPolyline, true);
@@ -336,7 +336,7 @@ namespace acad_bimtools.Cadastre
             {
               foreach (Objects.Circle svgCircle in svgSymbol.Circles)
               {
-                using (var dbCircle = GetCircle(svgCircle, p1, scale, layerId))
+                using (var dbCircle = GetCircle(svgCircle, symbolOrigin, scale, layerId))
                 {
                   btr.AppendEntity(dbCircle);
                   tx.AddNewlyCreatedDBObject(dbCircle, true);
@@ -348,7 +348,7 @@ namespace acad_bimtools.Cadastre
             {
               foreach (Objects.Line svgLine in svgSymbol.Lines)
               {
-                using (var dbLine = GetLine(svgLine, p1, scale, layerId))
+                using (var dbLine = GetLine(svgLine, symbolOrigin, scale, layerId))
                 {
                   btr.AppendEntity(dbLine);
                   tx.AddNewlyCreatedDBObject(dbLine, true);
@@ -361,18 +361,18 @@ namespace acad_bimtools.Cadastre
       }
 
       // Uses
-      foreach (Objects.Use svgSymbol in group.Uses)
+      foreach (Objects.Use svgUse in group.Uses)
       {
         // A Use that refers to a symbol not yet defined as a block is reported and skipped.
         // Symbols must therefore be defined in an earlier or the same group before their uses are
         // reached.
-        if (bt.Has(svgSymbol.GetSymbolId()))
+        if (bt.Has(svgUse.GetSymbolId()))
         {
-          using (BlockReference br = new BlockReference(GetTransformedPoint3d(svgSymbol.GetPosition(),
-            svgOrigin, multiply), bt[svgSymbol.GetSymbolId()]))
+          using (BlockReference br = new BlockReference(GetTransformedPoint3d(svgUse.GetPosition(),
+            svgOrigin, multiply), bt[svgUse.GetSymbolId()]))
           {
             br.LayerId = layerId;
-            br.Rotation = svgSymbol.GetRotation();
+            br.Rotation = svgUse.GetRotation();
             // Z scale stays 1 because the symbols are flat.
             br.ScaleFactors = new Scale3d(multiply, multiply, 1);
 
@@ -382,7 +382,7 @@ namespace acad_bimtools.Cadastre
         }
         else
         {
-          targetDoc.Editor.WriteMessage("\nMissingSymbol:" + svgSymbol.GetSymbolId());
+          targetDoc.Editor.WriteMessage("\nMissingSymbol:" + svgUse.GetSymbolId());
         }
         pf?.Increment(1);
       }
@@ -510,13 +510,13 @@ namespace acad_bimtools.Cadastre
 
     private Circle GetCircle(Objects.Circle circle, Objects.Point svgOrigin, double multiply, ObjectId layerId)
     {
-      Circle cicrleEntity = new Circle();
-      cicrleEntity.Center = GetTransformedPoint3d(circle.GetCenter(), svgOrigin, multiply);
-      cicrleEntity.Radius = circle.R;
-      cicrleEntity.Normal = new Vector3d(0, 0, 1);
-      cicrleEntity.LayerId = layerId;
+      Circle circleEntity = new Circle();
+      circleEntity.Center = GetTransformedPoint3d(circle.GetCenter(), svgOrigin, multiply);
+      circleEntity.Radius = circle.R;
+      circleEntity.Normal = new Vector3d(0, 0, 1);
+      circleEntity.LayerId = layerId;
 
-      return cicrleEntity;
+      return circleEntity;
     }
 
     private Line GetLine(Objects.Line line, Objects.Point svgOrigin, double multiply, ObjectId layerId)
@@ -536,11 +536,11 @@ namespace acad_bimtools.Cadastre
         // The stroke color from the path style is applied only when the new polyline reports a
         // null Color. A new entity normally carries a color already, so the group color serves as
         // the fallback only in that case.
-        Color c = GetColorFromStyle(path.Style);
+        Color styleColor = GetColorFromStyle(path.Style);
         if (pline.Color == null)
           pline.Color = clr;
-        else if (c != null)
-          pline.Color = c;
+        else if (styleColor != null)
+          pline.Color = styleColor;
 
         ObjectId entId = modelSpace.AppendEntity(pline);
         tx.AddNewlyCreatedDBObject(pline, true);
@@ -578,12 +578,12 @@ namespace acad_bimtools.Cadastre
 
     private Point2d GetTransformedPoint2d(Objects.Point pCoord, Objects.Point svgOrigin, double multiply)
     {
-      return new Point2d((pCoord.X - (svgOrigin.X)) * multiply, (pCoord.Y - (svgOrigin.Y)) * multiply);
+      return new Point2d((pCoord.X - svgOrigin.X) * multiply, (pCoord.Y - svgOrigin.Y) * multiply);
     }
 
     private Point3d GetTransformedPoint3d(Objects.Point pCoord, Objects.Point svgOrigin, double multiply)
     {
-      return new Point3d((pCoord.X - (svgOrigin.X)) * multiply, (pCoord.Y - (svgOrigin.Y)) * multiply, 0);
+      return new Point3d((pCoord.X - svgOrigin.X) * multiply, (pCoord.Y - svgOrigin.Y) * multiply, 0);
     }
 
     public override void ShowMessage(Document targetDoc)

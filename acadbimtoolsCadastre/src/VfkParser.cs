@@ -1,5 +1,5 @@
 using System;
-
+using System.Runtime.InteropServices;
 using acad_bimtools.Common;
 
 
@@ -11,9 +11,9 @@ namespace acad_bimtools.Cadastre
         /// The path is passed as a UTF-16 string; the native export must use stdcall and this
         /// parameter order.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("SolveRia_Common.dll", EntryPoint = "CadastreTools_ParseVfk", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
+        [DllImport("SolveRia_Common.dll", EntryPoint = "CadastreTools_ParseVfk", CallingConvention = CallingConvention.StdCall)]
 
-        public static extern Boolean CadastreTools_ParseVfk([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)]System.String aVfkFileFullPath, System.Int32 aUnits = 1, System.Boolean aOriginAtCentre = false);
+        public static extern bool CadastreTools_ParseVfk([MarshalAs(UnmanagedType.LPWStr)]string aVfkFileFullPath, int aUnits = 1, bool aOriginAtCentre = false);
 
         public Boolean CreateSvg(ExtractedFileArg vfkFile)
         {
