@@ -108,13 +108,8 @@ namespace acad_bimtools.Room
                 BlockTableRecord roomTagBlock = (BlockTableRecord)tx.GetObject(blockRecordId, OpenMode.ForRead);
                 var roomNmb = GetRoomNumber(levelNrResult.StringResult, roomTagBlock, tx);
 
-                BlockTableRecord blkTableRecord = tx.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
-
                 using (var btr = tx.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord)
                 {
-
-                    // Create link curve -> block attribut reference
-                    var poliId = closedPolyline.Id.OldIdPtr;
 
                     var poliArea = closedPolyline.Area;
 
@@ -712,7 +707,6 @@ namespace acad_bimtools.Room
                             {
                                 if (refObj.TextString.StartsWith(level + "."))
                                 {
-                                    var suffix = Regex.Replace(refObj.TextString, "^" + level + @"\.", string.Empty);
                                     // Only the last two digits count, so "1.07" yields 7; labels
                                     // not ending in two digits are ignored.
                                     var m = Regex.Match(refObj.TextString, @"\d{2}$");
@@ -744,9 +738,6 @@ namespace acad_bimtools.Room
         public void CreateRoomTable(string roomBlockName)
         {
             Settings settings = Settings.Default;
-            double modelScale = settings.Scale;
-            double titleFontSize = settings.Scale * 3;
-            double headerFontSize = settings.Scale * 6;
             StyleManager styleManager = new StyleManager();
             LayerManager layerManager = new LayerManager();
             Document doc = ZwSoft.ZwCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
@@ -845,8 +836,7 @@ namespace acad_bimtools.Room
             // Create room table
             using (ZwSoft.ZwCAD.DatabaseServices.Table tb = new ZwSoft.ZwCAD.DatabaseServices.Table())
             {
-                List<TableColumn> columns = new List<TableColumn>();
-                columns = GetTableColumns();
+                List<TableColumn> columns = GetTableColumns();
 
                 try
                 {
@@ -879,8 +869,6 @@ namespace acad_bimtools.Room
 
                     }
 
-                    var c = 0;
-
 
                     // Setup table column width
                     tb.Columns[0].Width = settings.Scale * 11;
@@ -891,14 +879,13 @@ namespace acad_bimtools.Room
                     {
                         // Optional columns start at index 3, matching the indices given in
                         // GetTableColumns.
-                        tb.Columns[col.Index + c].Width = settings.Scale * 30;
+                        tb.Columns[col.Index].Width = settings.Scale * 30;
                     }
 
 
 
                     // Setup header
                     rc = 0;
-                    var lw = tb.Columns[1].Width;
                     tb.Rows[rc].Height = headerFontSize + settings.Scale * 2;
 
                     // First three columns
@@ -908,7 +895,7 @@ namespace acad_bimtools.Room
                     tb.Cells[rc, 2].TextString = areaTxt;
                     foreach (var col in columns)
                     {
-                        tb.Cells[rc, col.Index + c].TextString = col.Header;
+                        tb.Cells[rc, col.Index].TextString = col.Header;
                     }
 
                     tb.Rows[rc].TextHeight = titleFontSize;
