@@ -174,7 +174,7 @@ namespace acad_bimtools.Cadastre
 
             if (!string.IsNullOrEmpty(group.Layer))
             {
-                currentLayer = layerDefinitions[@group.Layer].Key;
+                currentLayer = layerDefinitions[group.Layer].Key;
                 color = layerDefinitions[group.Layer].Value;
             }
 
@@ -182,7 +182,7 @@ namespace acad_bimtools.Cadastre
 
             if (!string.IsNullOrEmpty(group.TextStyle))
             {
-                textStyleId = textStyleDefinitions[@group.TextStyle];
+                textStyleId = textStyleDefinitions[group.TextStyle];
             }
 
 
@@ -313,12 +313,12 @@ namespace acad_bimtools.Cadastre
 
                         if (symbol.Circles != null)
                         {
-                            foreach (var c in symbol.Circles)
+                            foreach (var svgCircle in symbol.Circles)
                             {
-                                using (CadCircle svgCircle = GetCircle(c, pt, symbolMultiply, currentLayer))
+                                using (CadCircle circle = GetCircle(svgCircle, pt, symbolMultiply, currentLayer))
                                 {
-                                    symbolBtr.AppendEntity(svgCircle);
-                                    tx.AddNewlyCreatedDBObject(svgCircle, true);
+                                    symbolBtr.AppendEntity(circle);
+                                    tx.AddNewlyCreatedDBObject(circle, true);
                                 }
                             }
                         }
@@ -395,7 +395,7 @@ namespace acad_bimtools.Cadastre
                 layer = targetDoc.Database.Clayer;
             }
 
-            if (!string.IsNullOrEmpty(group.Layer) && !layerDefinitions.ContainsKey(@group.Layer))
+            if (!string.IsNullOrEmpty(group.Layer) && !layerDefinitions.ContainsKey(group.Layer))
             {
                 layerDefinitions.Add(group.Layer, new KeyValuePair<ObjectId, Color>(layer, stroke));
             }
@@ -420,7 +420,7 @@ namespace acad_bimtools.Cadastre
                     group.FontSize * multiply, settings.Font, group.IsBold, group.IsItalic, settings.WidthFactor);
             }
 
-            if (!string.IsNullOrEmpty(group.TextStyle) && !textStyleDefinitions.ContainsKey(@group.TextStyle))
+            if (!string.IsNullOrEmpty(group.TextStyle) && !textStyleDefinitions.ContainsKey(group.TextStyle))
             {
                 textStyleDefinitions.Add(group.TextStyle, textStyleId);
             }
@@ -524,15 +524,15 @@ namespace acad_bimtools.Cadastre
                     {
                         var colors = styleString.Split('#');
 
-                        var x = 0;
-                        var y = 0;
-                        var z = 0;
+                        var r = 0;
+                        var g = 0;
+                        var b = 0;
 
-                        int.TryParse(colors[1].Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out x);
-                        int.TryParse(colors[1].Substring(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out y);
-                        int.TryParse(colors[1].Substring(4, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out z);
+                        int.TryParse(colors[1].Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out r);
+                        int.TryParse(colors[1].Substring(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out g);
+                        int.TryParse(colors[1].Substring(4, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out b);
 
-                        return Color.FromRgb((byte)x, (byte)y, (byte)z);
+                        return Color.FromRgb((byte)r, (byte)g, (byte)b);
                     }
                 }
             }
@@ -696,14 +696,14 @@ namespace acad_bimtools.Cadastre
                                    OpenMode.ForWrite) as BlockTableRecord)
 
                         {
-                            using (var imgDefReal = new RasterImage())
+                            using (var rasterImage = new RasterImage())
                             {
-                                imgDefReal.ImageTransparency = true;
-                                imgDefReal.ImageDefId = imageDefId;
+                                rasterImage.ImageTransparency = true;
+                                rasterImage.ImageDefId = imageDefId;
 
-                                var width = imgDefReal.ImageWidth;
+                                var width = rasterImage.ImageWidth;
 
-                                var height = imgDefReal.ImageHeight;
+                                var height = rasterImage.ImageHeight;
 
                                 var uVec = new Vector3d(width * scaleX, 0, 0);
                                 var vVec = new Vector3d(0, height * scaleY, 0);
@@ -712,15 +712,15 @@ namespace acad_bimtools.Cadastre
 
                                 var cs3d = new CoordinateSystem3d(point, uVec, vVec);
 
-                                imgDefReal.Orientation = cs3d;
+                                rasterImage.Orientation = cs3d;
                                 // Add the raster image to the current space
-                                imgDefReal.TransformBy(Matrix3d.Rotation(-rotation, Vector3d.ZAxis, new Point3d()));
-                                imgDefReal.TransformBy(Matrix3d.Scaling(multiply, new Point3d()));
-                                imgDefReal.TransformBy(Matrix3d.Displacement(new Vector3d(translation.X * multiply, translation.Y * multiply, 0)));
-                                imgDefReal.TransformBy(Matrix3d.Displacement(new Vector3d(-origin.X * multiply, -origin.Y * multiply, 0)));
-                                btr.AppendEntity(imgDefReal);
+                                rasterImage.TransformBy(Matrix3d.Rotation(-rotation, Vector3d.ZAxis, new Point3d()));
+                                rasterImage.TransformBy(Matrix3d.Scaling(multiply, new Point3d()));
+                                rasterImage.TransformBy(Matrix3d.Displacement(new Vector3d(translation.X * multiply, translation.Y * multiply, 0)));
+                                rasterImage.TransformBy(Matrix3d.Displacement(new Vector3d(-origin.X * multiply, -origin.Y * multiply, 0)));
+                                btr.AppendEntity(rasterImage);
 
-                                tran.AddNewlyCreatedDBObject(imgDefReal, true);
+                                tran.AddNewlyCreatedDBObject(rasterImage, true);
 
                                 try
                                 {
@@ -730,7 +730,7 @@ namespace acad_bimtools.Cadastre
                                 {
                                 }
 
-                                imgDefReal.AssociateRasterDef(imgDef);
+                                rasterImage.AssociateRasterDef(imgDef);
 
                                 if (newImageDef)
                                 {
@@ -742,7 +742,7 @@ namespace acad_bimtools.Cadastre
                 }
                 finally
                 {
-                    ((IDisposable)imgDict)?.Dispose();
+                    imgDict?.Dispose();
                 }
 
                 tran.Commit();
